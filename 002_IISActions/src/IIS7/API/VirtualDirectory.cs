@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
+using System.Security;
+
+namespace IIS.Actions.IIS7.API
+{
+    /// <summary>
+    /// Wraps one WMI VirtualDirectory instance; changes are saved only by CommitChanges.
+    /// </summary>
+    internal class VirtualDirectory : IDisposable
+    {
+        private ManagementObject _virtualDirectoryObject;
+        private bool _disposed;
+
+        private VirtualDirectory(ManagementObject virtualDirectoryObject)
+        {
+            this._virtualDirectoryObject = virtualDirectoryObject;
+        }
+
+        public ManagementObject VirtualDirectoryObject => this._virtualDirectoryObject;
+
+        public bool AllowSubDirConfig
+        {
+            get => (bool)this._virtualDirectoryObject.GetPropertyValue(nameof(AllowSubDirConfig));
+            set => this._virtualDirectoryObject.SetPropertyValue(nameof(AllowSubDirConfig), (object)value);
+        }
+
+        public string ApplicationPath => this._virtualDirectoryObject.GetPropertyValue(nameof(ApplicationPath)) as string;
+
+        public string Path => this._virtualDirectoryObject.GetPropertyValue(nameof(Path)) as string;
+
+        public string PhysicalPath
+        {
+            get => this._virtualDirectoryObject.GetPropertyValue(nameof(PhysicalPath)) as string;
+            set => this._virtualDirectoryObject.SetPropertyValue(nameof(PhysicalPath), (object)value);
+        }
+
+        public string SiteName => this._virtualDirectoryObject.GetPropertyValue(nameof(SiteName)) as string;
+
+        public void Delete() => this._virtualDirectoryObject.Delete();
+
+        public void CommitChanges() => this._virtualDirectoryObject.Put();
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize((object)this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (this._disposed)
+                return;
+            if (disposing && this._virtualDirectoryObject != null)
+            {
+                this._virtualDirectoryObject.Dispose();
+                this._virtualDirectoryObject = (ManagementObject)null;
+            }
+            this._disposed = true;
+        }
+
+        public static VirtualDirectory Find(Connection connection, string siteName, string path)
+        {
+            // Site name and path must both match; the first hit is returned.
+            foreach (ManagementObject virtualDirectoryObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}' AND {3} = '{4}'", (object)nameof(VirtualDirectory), (object)"SiteName", (object)Connection.EscapeQueryValue(siteName), (object)nameof(Path), (object)Connection.EscapeQueryValue(path)))).Get().Cast<ManagementObject>())
+            {
+                Log.SendMessage(LogLevel.Information, "Virtual directory with path '{0}' found.", (object)path);
+                return new VirtualDirectory(virtualDirectoryObject);
+            }
+            throw new ManagementException(string.Format("The virtual directory with path '{0}' that belongs to site '{1}' does not exist on the connected IIS service.", (object)path, (object)siteName));
+        }
+
+        public static IEnumerable<VirtualDirectory> Enumerate(Connection connection, string siteName)
+        {
+            // Lazy query, run again on each enumeration.
+            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", (object)nameof(VirtualDirectory), (object)"SiteName", (object)Connection.EscapeQueryValue(siteName)))).Get().Cast<ManagementObject>();
+            return source.Select<ManagementObject, VirtualDirectory>(virtualDirectoryObject => new VirtualDirectory(virtualDirectoryObject));
+        }
+
+        public static VirtualDirectory Create(
+            Connection connection,
+            string siteName,
+            string virtualDirectoryPath,
+            string applicationPath,
+            string physicalPath)
+        {
+            // Argument order differs from Application.Create: virtual directory path, application
+            // path, physical path, site name.
+            new ManagementClass(connection.Scope, new ManagementPath(nameof(VirtualDirectory)), new ObjectGetOptions()).InvokeMethod("Create", new object[4]
+            {
+        (object) virtualDirectoryPath,
+        (object) applicationPath,
+        (object) physicalPath,
+                (object)siteName
+            });
+            Log.SendMessage(LogLevel.Information, "Created new virtual directory for path '{0}'.", (object)virtualDirectoryPath);
+            // Looked up by site name and virtual directory path only; the application path is not
+            // part of the lookup.
+            return VirtualDirectory.Find(connection, siteName, virtualDirectoryPath);
+        }
+    }
+}
