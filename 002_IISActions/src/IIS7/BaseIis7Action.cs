@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Security;
 using RentaRel.CustomActionApi;
+using RentaRel.CustomActionApi.Interop;
 using IIS.Actions.IIS7.API;
 
 namespace IIS.Actions.IIS7

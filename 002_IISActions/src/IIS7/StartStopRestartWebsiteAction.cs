@@ -73,15 +73,15 @@ namespace IIS.Actions.IIS7
                     {
                         case Action.Start:
                             website.Start();
-                            Context.SendLogMessage("Website started.", StatusType.Status);
+                            Context.SendLogMessage("Website started.", StatusType.success);
                             break;
                         case Action.Stop:
                             website.Stop();
-                            Context.SendLogMessage("Website stopped.", StatusType.Status);
+                            Context.SendLogMessage("Website stopped.", StatusType.success);
                             break;
                         case Action.Restart:
                             website.Restart();
-                            Context.SendLogMessage("Website restarted.", StatusType.Status);
+                            Context.SendLogMessage("Website restarted.", StatusType.success);
                             break;
                     }
                 }
@@ -90,7 +90,7 @@ namespace IIS.Actions.IIS7
             {
                 // WebsiteAction is read again here, so the log names the requested action even
                 // when the failure came from the lookup.
-                Context.SendLogMessage($"Could not {WebsiteAction} website. {exception.Message}", StatusType.Error);
+                Context.SendLogMessage($"Could not {WebsiteAction} website. {exception.Message}", StatusType.error);
                 return false;
             }
 
