@@ -20,7 +20,8 @@ namespace RentaRel.CustomActionApi
 
         public object get_Property(string name) => TryGetValue(name, out var value) ? value : null;
 
-        public string get_PropertyAsString(string name) => get_Property(name)?.ToString();
+        /// <summary>A string list reads as its lines.</summary>
+        public string get_PropertyAsString(string name) => get_Property(name) is string[] list ? string.Join("\n", list) : get_Property(name)?.ToString();
 
         public int get_PropertyAsInteger(string name) => Convert.ToInt32(get_Property(name) ?? 0);
 
