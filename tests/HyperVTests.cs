@@ -22,6 +22,14 @@ namespace RentaRel.Tests
             return _build.Host.Variables["State"];
         }
 
+        private static void SetState(string vm, ushort state)
+        {
+            var machine = new ManagementObjectSearcher(new ManagementScope(@"root\virtualization"),
+                new ObjectQuery("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '" + vm + "'")).Get().Cast<ManagementObject>().Single();
+            machine["EnabledState"] = state;
+            machine.Put();
+        }
+
         [Fact]
         public void CheckStateSavesTheStateText()
         {
@@ -46,10 +54,7 @@ namespace RentaRel.Tests
             var taken = _build.Host.Variables["Taken"];
             Assert.StartsWith("TestAgent - (", taken);
 
-            var vm = new ManagementObjectSearcher(new ManagementScope(@"\\localhost\root\virtualization"), new ObjectQuery("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = 'TestAgent'"))
-                .Get().Cast<ManagementObject>().Single();
-            vm["EnabledState"] = (ushort)2;
-            vm.Put();
+            SetState("TestAgent", 2);
             Assert.Equal("Running", State("TestAgent"));
 
             Assert.True(Run(Apply, ("VirtualMachineName", "TestAgent"), ("IsMostRecentSnapshot", false), ("SnapshotName", "%Taken%")));
@@ -86,10 +91,7 @@ namespace RentaRel.Tests
         [Fact]
         public void AFailedJobFailsTheStep()
         {
-            var vm = new ManagementObjectSearcher(new ManagementScope(@"root\virtualization"), new ObjectQuery("SELECT * FROM Msvm_ComputerSystem WHERE ElementName = 'BuildAgent'"))
-                .Get().Cast<ManagementObject>().Single();
-            vm["EnabledState"] = (ushort)10;
-            vm.Put();
+            SetState("BuildAgent", 10);
 
             Assert.False(Run(Create, ("VirtualMachineName", "BuildAgent"), ("IsSaveSnapshotName", false)));
             Assert.True(_build.Logged("error", "Failed to create snapshot for Virtual Machine - BuildAgent. Error: Job Started"));

@@ -108,7 +108,7 @@ namespace Rebex.Net
         public int Timeout { get; set; } = 60000;
         public SshSettings Settings { get; } = new SshSettings();
         public string ServerName { get; private set; }
-        public Encoding Encoding { get; set; } = Encoding.UTF8;
+        public Encoding Encoding { get; } = Encoding.UTF8;
         public SshSession Session { get; private set; }
         public bool IsConnected => _client?.IsConnected ?? _server != null;
 

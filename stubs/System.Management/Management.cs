@@ -43,7 +43,6 @@ namespace System.Management
     {
         public ManagementPath(string path) { Path = path; }
         public string Path { get; }
-        public override string ToString() => Path;
     }
 
     public class ObjectQuery
@@ -184,7 +183,7 @@ namespace System.Management
         public ManagementObject CreateInstance() => new ManagementObject(ClassName, Scope, null);
     }
 
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> _items;
 
@@ -193,8 +192,6 @@ namespace System.Management
         public int Count => _items.Count;
 
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
-
-        public void Dispose() { }
     }
 
     public class ManagementObjectSearcher
