@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using RentaRel.CustomActionApi;
 using RentaRel.FTPS.Utilities;
@@ -89,7 +90,7 @@ namespace RentaRel.Tests
             Assert.True(_build.Logged("error", "Directory change failed. 550 "));
 
             Assert.True(_build.Run(Actions + "FTPSChangeUpDirectoryAction", ("LogAfterChange", true)));
-            Assert.True(_build.Logged("info", Path.GetDirectoryName(Servers.Home)));
+            Assert.Contains(new KeyValuePair<string, string>("info", Path.GetDirectoryName(Servers.Home)), _build.Host.Log);
             Assert.True(_build.Logged("success", "Changed up directory successfully"));
         }
 
