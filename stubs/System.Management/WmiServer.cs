@@ -35,13 +35,13 @@ namespace System.Management
                         var space = new WmiNamespace(host.Name, ns.Name);
                         foreach (var cls in ns.Value.EnumerateObject())
                             foreach (var item in cls.Value.EnumerateArray())
-                                space.Add(ReadObject(cls.Name, item, new ManagementBaseObject(cls.Name)));
+                                space.Add(ReadObject(item, new ManagementBaseObject(cls.Name)));
                         _namespaces[host.Name + "\\" + ns.Name] = space;
                     }
             }
         }
 
-        private static ManagementBaseObject ReadObject(string className, JsonElement json, ManagementBaseObject target)
+        private static ManagementBaseObject ReadObject(JsonElement json, ManagementBaseObject target)
         {
             foreach (var property in json.EnumerateObject())
                 target.Values[property.Name] = ReadValue(property.Name, property.Value);
@@ -55,7 +55,7 @@ namespace System.Management
             JsonValueKind.False => false,
             JsonValueKind.Number => Convert.ChangeType(json.GetInt64(), CimTypes.TryGetValue(name, out var type) ? type : typeof(int)),
             JsonValueKind.Array => json.EnumerateArray().Select(e => ReadValue(name, e)).ToArray(),
-            JsonValueKind.Object => ReadObject(name, json, new ManagementBaseObject(name)),
+            JsonValueKind.Object => ReadObject(json, new ManagementBaseObject(name)),
             _ => null
         };
 

@@ -100,8 +100,7 @@ namespace RentaRel.FTPS
                 PassiveMode = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalPassiveMode),
                 AsciiTransferMode = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalAsciiTransferMode),
                 AllowSelfSigned = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalAllowSelfSigned),
-                AllowSSL2 = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalAllowSSL2),
-                AllowSSL3 = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalAllowSSL3),
+                // GlobalAllowSSL2 and GlobalAllowSSL3 are not read: the client below offers no SSL 2 or 3.
                 AllowTLS1 = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalAllowTLS1),
                 AllowTLS11 = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalAllowTLS11),
                 AllowTLS12 = FTPSOptionsHelper.GetBooleanProperty(Context, FTPSOptionsHelper.OptionsProp_GlobalAllowTLS12),

@@ -26,8 +26,6 @@ namespace RentaRel.FTPS
         public bool PassiveMode { get; set; }
         public bool AsciiTransferMode { get; set; }
         public bool AllowSelfSigned { get; set; }
-        public bool AllowSSL2 { get; set; }
-        public bool AllowSSL3 { get; set; }
         public bool AllowTLS1 { get; set; }
         public bool AllowTLS11 { get; set; }
         public bool AllowTLS12 { get; set; }
