@@ -83,15 +83,22 @@ namespace RentaRel.CustomActionApi
             return options;
         }
 
-        /// <summary>
-        /// Creates the action named by its class's full name (public or internal) from the loaded action assemblies.
-        /// </summary>
-        public static StandardAction CreateAction(string typeName)
+        /// <summary>Loads every assembly beside the host once, so that their action classes can be found.</summary>
+        private static readonly Lazy<bool> AssembliesLoaded = new Lazy<bool>(() =>
         {
             foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
             {
                 try { System.Reflection.Assembly.LoadFrom(file); } catch (BadImageFormatException) { }
             }
+            return true;
+        });
+
+        /// <summary>
+        /// Creates the action named by its class's full name (public or internal) from the loaded action assemblies.
+        /// </summary>
+        public static StandardAction CreateAction(string typeName)
+        {
+            _ = AssembliesLoaded.Value;
             var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(typeName)).FirstOrDefault(t => t != null);
             if (type == null || !typeof(StandardAction).IsAssignableFrom(type) || type.IsAbstract)
                 throw new ArgumentException(string.Format("Unknown action class '{0}'.", typeName));
