@@ -16,7 +16,7 @@ namespace RentaRel.Tests
 
         private RebexClient Client(string shellType = "bash", string password = Servers.Password)
         {
-            var client = new RebexClient { Server = "localhost", Port = Servers.SshPort, UserName = Servers.User, Password = password, ShellType = shellType };
+            var client = new RebexClient { Server = "localhost", Port = Servers.SshPort, UserName = Servers.User, Password = password, ShellType = shellType, ServerFingerprint = HostFingerprint() };
             client.OnLog += _log.Add;
             client.OnError += _errors.Add;
             return client;
@@ -41,6 +41,7 @@ namespace RentaRel.Tests
             client.Close();
             Assert.False(client.IsConnected);
             Assert.False(client.RunCommands(new[] { "echo late" }, 10000));
+            Assert.Equal(999, client.RunCommand("echo late", 10000));
         }
 
         [Fact]
@@ -63,17 +64,20 @@ namespace RentaRel.Tests
         }
 
         [Fact]
-        public void TheServerFingerprintMustMatchWhenGiven()
+        public void TheServerFingerprintMustBeGivenAndMatch()
         {
             var client = Client();
-            client.ServerFingerprint = HostFingerprint();
             Assert.True(client.Open());
             client.Reset();
 
             client.ServerFingerprint = "00:11:22:33:44:55:66:77:88:99:aa:bb:cc:dd:ee:ff";
             Assert.False(client.Open());
             Assert.Contains(_log, m => m.StartsWith("Server fingerprint") && m.EndsWith("did not match the one specified 00112233445566778899aabbccddeeff"));
-            Assert.Single(_errors);
+
+            client.ServerFingerprint = null;
+            Assert.False(client.Open());
+            Assert.Contains("No server fingerprint specified, the server's fingerprint " + HostFingerprint().Replace(":", "") + " was not accepted", _log);
+            Assert.Equal(2, _errors.Count);
         }
 
         [Theory]
@@ -100,6 +104,11 @@ namespace RentaRel.Tests
             Assert.Equal(4, runner.RunCommand("echo out; echo err >&2; exit 4"));
             Assert.Equal("out\n", stdout);
             Assert.Equal("err\n", stderr);
+
+            Assert.Equal(999, new SshCommandRunner(ssh, () => false, 500).RunCommand("sleep 2"));
+            stderr = "";
+            Assert.Equal(999, new SshCommandRunner(new Ssh(), () => false, 10000) { StdErr = text => stderr += text }.RunCommand("echo never"));
+            Assert.NotEmpty(stderr);
         }
     }
 }

@@ -148,6 +148,8 @@ namespace RentaRel.FinalBuilder.SSH.Clients
                 catch (Exception ex)
                 {
                     Error(ex.Message);
+                    // a failed login leaves the socket connected, so the next Open must connect again
+                    Close();
                     return false;
                 }
             }
@@ -252,7 +254,8 @@ namespace RentaRel.FinalBuilder.SSH.Clients
                     break;
                 case "psh":
                     promptCmd = $"function prompt {{ '{prompt}'}}";
-                    _errorLevelCmd = "$?";
+                    // $? is True or False; RunCommand reads a number
+                    _errorLevelCmd = "if ($?) { 0 } else { 1 }";
                     break;
                 default:
                     // Unknown shell type, don't mess with prompt
@@ -333,7 +336,7 @@ namespace RentaRel.FinalBuilder.SSH.Clients
         {
             int retCode = 0;
             if (!IsConnected)
-                return retCode;
+                return 999;
 
             var output = string.Empty;
 
@@ -451,8 +454,9 @@ namespace RentaRel.FinalBuilder.SSH.Clients
 
             if (string.IsNullOrEmpty(ServerFingerprint))
             {
-                //if we don't have a fingerprint - then accept 
-                e.Accept = true;
+                //without a fingerprint to check against, the server can't be trusted
+                e.Accept = false;
+                Log(string.Format("No server fingerprint specified, the server's fingerprint {0} was not accepted", receivedFingerprint));
                 return;
             }
 

@@ -40,7 +40,10 @@ namespace RentaRel.FinalBuilder.SSH.Clients
                 {
                     // wait until data is available
                     if (!channel.Poll(_timeout * 1000, SocketSelectMode.SelectRead))
-                        break; // timed out
+                    {
+                        exitCode = 999; // timed out: the command is ended before it finished
+                        break;
+                    }
 
                     // read one chunk of data (if any)
                     int len = channel.Receive(buffer, 0, buffer.Length);
@@ -54,6 +57,8 @@ namespace RentaRel.FinalBuilder.SSH.Clients
             }
             catch(Exception ex)
             {
+                // the command did not run to its end: not a success unless the server reports an exit status below
+                exitCode = 999;
                 if (StdErr != null)
                     StdErr(ex.Message);
             }

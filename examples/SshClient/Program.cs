@@ -1,23 +1,23 @@
 // The SSH library's example: a RebexClient on a bash shell, then SshCommandRunner on an exec channel.
-// Usage: dotnet run --project examples/SshClient -- <host> <port> <user> <password> <command>
+// Usage: dotnet run --project examples/SshClient -- <host> <port> <user> <password> <fingerprint> <command>
 using System;
 using Rebex.Net;
 using RentaRel.FinalBuilder.SSH.Clients;
 
-if (args.Length != 5)
+if (args.Length != 6)
 {
-    Console.Error.WriteLine("Usage: SshClient <host> <port> <user> <password> <command>");
+    Console.Error.WriteLine("Usage: SshClient <host> <port> <user> <password> <fingerprint> <command>");
     return 2;
 }
 
-var client = new RebexClient { Server = args[0], Port = int.Parse(args[1]), UserName = args[2], Password = args[3], ShellType = "bash" };
+var client = new RebexClient { Server = args[0], Port = int.Parse(args[1]), UserName = args[2], Password = args[3], ServerFingerprint = args[4], ShellType = "bash" };
 client.OnLog += message => Console.WriteLine("[log] " + message);
 client.OnError += message => Console.WriteLine("[error] " + message);
 client.OnFingerprintRecieved += fingerprint => Console.WriteLine("[fingerprint] " + fingerprint);
 if (!client.Open())
     return 1;
-Console.WriteLine("RunCommands: " + client.RunCommands(new[] { args[4] }, 10000));
-Console.WriteLine("RunCommand exit code: " + client.RunCommand(args[4], 10000));
+Console.WriteLine("RunCommands: " + client.RunCommands(new[] { args[5] }, 10000));
+Console.WriteLine("RunCommand exit code: " + client.RunCommand(args[5], 10000));
 client.Close();
 
 using var ssh = new Ssh();
@@ -28,6 +28,6 @@ var runner = new SshCommandRunner(ssh, () => false, 10000)
     StdOut = text => Console.Write("[stdout] " + text),
     StdErr = text => Console.Write("[stderr] " + text)
 };
-Console.WriteLine("SshCommandRunner exit code: " + runner.RunCommand(args[4]));
+Console.WriteLine("SshCommandRunner exit code: " + runner.RunCommand(args[5]));
 ssh.Disconnect();
 return 0;
