@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Management;
 using IIS.Actions.IIS7;
+using RentaRel.CustomActionApi;
 using Xunit;
 
 namespace RentaRel.Tests
@@ -135,6 +136,20 @@ namespace RentaRel.Tests
             Assert.False(Run("CreateApplication", ("UseWebsiteIndex", false), ("WebsiteName", "Nope"), ("Path", "/x"), ("PhysicalPath", "/srv/x"), ("ApplicationPool", "")));
             Assert.True(_build.Logged("error", "Could not create the new application. The site with name 'Nope' does not exist"));
 
+            // The host checks a step before it runs it; an index that no longer expands to a number at run time fails the step.
+            var properties = new PropertyBag { ["UseWebsiteIndex"] = true, ["WebsiteIndex"] = "%Index%", ["Path"] = "/api" };
+            foreach (var (name, value) in Server)
+                properties[name] = value;
+            var delete = InMemoryHost.CreateAction(Actions + "DeleteApplication");
+            delete.Context = _build.Host;
+            delete.Properties = properties;
+            _build.Host.Variables["Index"] = "1";
+            delete.Validate();
+            _build.Host.Variables["Index"] = "none";
+            Assert.False(delete.Execute());
+            Assert.Empty(_build.Host.ValidationErrors);
+            Assert.True(_build.Logged("error", "Could not delete the application. The website's index has either not been provided or the expanded value is not an integer."));
+
             Assert.True(Run("DeleteApplication", ("UseWebsiteIndex", false), ("WebsiteName", "Default Web Site"), ("Path", "/api")));
             Assert.Empty(Query("SELECT * FROM VirtualDirectory WHERE ApplicationPath = '/api'"));
             Assert.False(Run("DeleteApplication", ("UseWebsiteIndex", true), ("WebsiteIndex", "1"), ("Path", "/api")));
@@ -156,6 +171,14 @@ namespace RentaRel.Tests
             Assert.Empty(Query("SELECT * FROM VirtualDirectory WHERE Path = '/docs'"));
             Assert.False(Run("DeleteVirtualDirectory", ("UseWebsiteIndex", true), ("WebsiteIndex", "1"), ("Path", "/docs")));
             Assert.True(_build.Logged("error", "Could not delete virtual directory. The virtual directory with path '/docs'"));
+
+            // The new directory is the one under its own application, not another application's with the same path.
+            Assert.True(Run("CreateApplication", ("UseWebsiteIndex", true), ("WebsiteIndex", "1"), ("Path", "/app"), ("PhysicalPath", "/srv/app"), ("ApplicationPool", "")));
+            Assert.True(Run("CreateVirtualDirectory", ("UseWebsiteIndex", true), ("WebsiteIndex", "1"), ("Path", "/docs"),
+                ("ApplicationPath", "/"), ("PhysicalPath", "/srv/docs"), ("AllowSubDirConfig", true)));
+            Assert.True(Run("CreateVirtualDirectory", ("UseWebsiteIndex", true), ("WebsiteIndex", "1"), ("Path", "/docs"),
+                ("ApplicationPath", "/app"), ("PhysicalPath", "/srv/app/docs"), ("AllowSubDirConfig", false)));
+            Assert.Equal(false, Query("SELECT * FROM VirtualDirectory WHERE ApplicationPath = '/app' AND Path = '/docs'").Single()["AllowSubDirConfig"]);
         }
 
         [Fact]

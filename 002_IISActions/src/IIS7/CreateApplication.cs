@@ -95,8 +95,8 @@ namespace IIS.Actions.IIS7
                 return false;
 
             try {
-                // When the index is selected but unparsable, nothing is created and success is
-                // still logged.
+                // When the index is selected but unparsable, nothing is created and the step
+                // fails.
                 if (!UseWebsiteIndex || WebsiteIndex != null) {
                     API.Site startingSite = UseWebsiteIndex ? API.Site.Find(Connection, WebsiteIndex.Value) : API.Site.Find(Connection, WebsiteName);
 
@@ -105,7 +105,8 @@ namespace IIS.Actions.IIS7
                     // The pool assignment takes effect only on this commit; an exception here is
                     // reported as a failed create.
                     application.CommitChanges();
-                }
+                } else
+                    throw new FormatException("The website's index has either not been provided or the expanded value is not an integer.");
 
                 Context.SendLogMessage(string.Format("Application with path '{0}' has been created.", Path), StatusType.success);
             } catch (Exception ex) {

@@ -95,7 +95,7 @@ namespace IIS.Actions.IIS7
                 return false;
 
             try {
-                // An index that does not parse skips the creation but still logs success.
+                // An index that does not parse skips the creation and fails the step.
                 if (!UseWebsiteIndex || WebsiteIndex != null) {
                     API.Site startingSite = UseWebsiteIndex ? API.Site.Find(Connection, WebsiteIndex.Value) : API.Site.Find(Connection, WebsiteName);
 
@@ -105,7 +105,8 @@ namespace IIS.Actions.IIS7
                     vdirectory.AllowSubDirConfig = AllowSubDirConfig;
                     // AllowSubDirConfig is saved only by this commit.
                     vdirectory.CommitChanges();
-                }
+                } else
+                    throw new FormatException("The website's index has either not been provided or the expanded value is not an integer.");
 
                 Context.SendLogMessage("Created new virtual directory.", StatusType.success);
             } catch (Exception ex) {

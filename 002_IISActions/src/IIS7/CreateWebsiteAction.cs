@@ -111,8 +111,8 @@ namespace IIS.Actions.IIS7
 
                 //if an application pool name was provided then use it
                 if (!String.IsNullOrEmpty(ApplicationPoolName)) {
-                    // When the named pool does not exist, the step fails without logging, and the
-                    // new site is left in place.
+                    // When the named pool does not exist, the step fails, and the new site is left
+                    // in place.
                     if (API.ApplicationPool.Exists(Connection, ApplicationPoolName)) {
                         Context.SendLogMessage("Updating website to use application already in existance.", StatusType.info);
 
@@ -122,8 +122,10 @@ namespace IIS.Actions.IIS7
                         app.CommitChanges();
 
                         Context.SendLogMessage(string.Format("Website '{0}' created under Application Pool '{1}'.", Name, ApplicationPoolName), StatusType.success);
-                    } else
+                    } else {
+                        Context.SendLogMessage(string.Format("Website '{0}' has been created, but Application Pool '{1}' does not exist.", Name, ApplicationPoolName), StatusType.error);
                         return false;
+                    }
                 } else
                     Context.SendLogMessage("Website created.", StatusType.success);
             } catch (Exception ex) {

@@ -66,8 +66,8 @@ namespace IIS.Actions.IIS7
                 return false;
 
             try {
-                // When the index is selected but does not parse, nothing is deleted and the
-                // success message is still logged.
+                // When the index is selected but does not parse, nothing is deleted and the step
+                // fails.
                 if (!UseWebsiteIndex || WebsiteIndex != null) {
                     API.Site startingSite = UseWebsiteIndex ? API.Site.Find(Connection, WebsiteIndex.Value) : API.Site.Find(Connection, WebsiteName);
 
@@ -76,7 +76,8 @@ namespace IIS.Actions.IIS7
                     API.Application application = API.Application.Find(Connection, startingSite.Name, Path);
 
                     application.Delete();
-                }
+                } else
+                    throw new FormatException("The website's index has either not been provided or the expanded value is not an integer.");
 
                 Context.SendLogMessage(string.Format("Application with path '{0}' has been deleted.", Path), StatusType.success);
             } catch (Exception ex) {

@@ -67,7 +67,7 @@ namespace IIS.Actions.IIS7
 
             try
             {
-                // An index that does not parse skips the deletion but still logs success.
+                // An index that does not parse skips the deletion and fails the step.
                 if (!UseWebsiteIndex || WebsiteIndex != null)
                 {
                     API.Site startingSite = UseWebsiteIndex ? API.Site.Find(Connection, WebsiteIndex.Value) : API.Site.Find(Connection, WebsiteName);
@@ -76,6 +76,8 @@ namespace IIS.Actions.IIS7
                     // was chosen by index or by name.
                     API.VirtualDirectory.Find(Connection, startingSite.Name, Path).Delete();
                 }
+                else
+                    throw new FormatException("The website's index has either not been provided or the expanded value is not an integer.");
 
                 Context.SendLogMessage("Deleted virtual directory.", StatusType.success);
             }

@@ -53,12 +53,13 @@ namespace IIS.Actions.IIS7
                 return false;
 
             try {
-                // An index that does not parse skips the delete but still logs success.
+                // An index that does not parse skips the delete and fails the step.
                 if (!UseWebsiteIndex || WebsiteIndex != null) {
                     API.Site startingSite = UseWebsiteIndex ? API.Site.Find(Connection, WebsiteIndex.Value) : API.Site.Find(Connection, WebsiteName);
                     // Whether it was found by index or by name, the whole site is deleted.
                     startingSite.Delete();
-                }
+                } else
+                    throw new FormatException("The website's index has either not been provided or the expanded value is not an integer.");
 
                 Context.SendLogMessage("Website deleted.", StatusType.success);
             } catch (Exception ex) {

@@ -57,8 +57,8 @@ namespace IIS.Actions.IIS7
 
             try
             {
-                // When the index is chosen but unusable, nothing is done and the method still
-                // returns true; Validate is where that case is reported.
+                // When the index is chosen but unusable, nothing is done and the step fails;
+                // Validate reports that case too.
                 if (!UseWebsiteIndex || WebsiteIndex != null)
                 {
                     // Both Find overloads throw ManagementException when nothing matches, which
@@ -85,6 +85,8 @@ namespace IIS.Actions.IIS7
                             break;
                     }
                 }
+                else
+                    throw new FormatException("The website's index has either not been provided or the expanded value is not an integer.");
             }
             catch (Exception exception)
             {

@@ -28,24 +28,33 @@ namespace IIS.Actions.IIS7.API
         private ManagementBaseObject GetProcessModel()
             => (ManagementBaseObject)this._applicationPool.GetPropertyValue("ProcessModel");
 
+        /// <summary>
+        /// The read gives a copy of the embedded object, so the changed copy is written back to the
+        /// pool object.
+        /// </summary>
+        private void SetProcessModelValue(string propertyName, object value)
+        {
+            ManagementBaseObject processModel = this.GetProcessModel();
+            processModel.SetPropertyValue(propertyName, value);
+            this._applicationPool.SetPropertyValue("ProcessModel", (object)processModel);
+        }
+
         public ProcessModelIdentityType IdentityType
         {
             get => (ProcessModelIdentityType)(uint)this.GetProcessModel().GetPropertyValue("IdentityType");
-            // Only the copy returned by this read is changed; whether it reaches the pool depends
-            // on how the library returns embedded objects.
-            set => this.GetProcessModel().SetPropertyValue("IdentityType", (object)(uint)value);
+            set => this.SetProcessModelValue("IdentityType", (object)(uint)value);
         }
 
         public string UserName
         {
             get => this.GetProcessModel().GetPropertyValue(nameof(UserName)) as string;
-            set => this.GetProcessModel().SetPropertyValue(nameof(UserName), (object)value);
+            set => this.SetProcessModelValue(nameof(UserName), (object)value);
         }
 
         public string Password
         {
             get => this.GetProcessModel().GetPropertyValue(nameof(Password)) as string;
-            set => this.GetProcessModel().SetPropertyValue(nameof(Password), (object)value);
+            set => this.SetProcessModelValue(nameof(Password), (object)value);
         }
 
         protected virtual void Dispose(bool disposing)

@@ -61,10 +61,12 @@ namespace IIS.Actions.IIS7.API
             this._disposed = true;
         }
 
-        public static VirtualDirectory Find(Connection connection, string siteName, string path)
+        public static VirtualDirectory Find(Connection connection, string siteName, string path, string applicationPath = null)
         {
-            // Site name and path must both match; the first hit is returned.
-            foreach (ManagementObject virtualDirectoryObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}' AND {3} = '{4}'", (object)nameof(VirtualDirectory), (object)"SiteName", (object)Connection.EscapeQueryValue(siteName), (object)nameof(Path), (object)Connection.EscapeQueryValue(path)))).Get().Cast<ManagementObject>())
+            // Site name and path must both match, and the application path when one is given; the
+            // first hit is returned.
+            string applicationCondition = applicationPath == null ? string.Empty : string.Format(" AND {0} = '{1}'", (object)nameof(ApplicationPath), (object)Connection.EscapeQueryValue(applicationPath));
+            foreach (ManagementObject virtualDirectoryObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}' AND {3} = '{4}'", (object)nameof(VirtualDirectory), (object)"SiteName", (object)Connection.EscapeQueryValue(siteName), (object)nameof(Path), (object)Connection.EscapeQueryValue(path)) + applicationCondition)).Get().Cast<ManagementObject>())
             {
                 Log.SendMessage(LogLevel.Information, "Virtual directory with path '{0}' found.", (object)path);
                 return new VirtualDirectory(virtualDirectoryObject);
@@ -96,9 +98,9 @@ namespace IIS.Actions.IIS7.API
                 (object)siteName
             });
             Log.SendMessage(LogLevel.Information, "Created new virtual directory for path '{0}'.", (object)virtualDirectoryPath);
-            // Looked up by site name and virtual directory path only; the application path is not
-            // part of the lookup.
-            return VirtualDirectory.Find(connection, siteName, virtualDirectoryPath);
+            // Looked up by site name, virtual directory path and application path, since another
+            // application of the site may have a directory with the same path.
+            return VirtualDirectory.Find(connection, siteName, virtualDirectoryPath, applicationPath);
         }
     }
 }
