@@ -67,6 +67,12 @@ namespace RentaRel.Tests
             Assert.False(UploadList(true, blocked));
             Assert.True(_build.Logged("warning", "Failed to upload file '" + blocked + "'. 553"));
             Assert.True(_build.Logged("error", "No files were uploaded"));
+
+            // A file set goes on past a refused file too.
+            LocalFile(_name + ".txt", "after the refused one");
+            _build.Host.FileSets["Set"] = new FileSet(_local, _name, _name + ".txt");
+            Assert.True(_build.Run(Actions + "FTPSUploadFilesAction", ("UploadFiles", false), ("FileSet", "Set"), ("IgnoreFailures", true), ("FailIfNoUploads", true)));
+            Assert.Equal("after the refused one", File.ReadAllText(Path.Combine(Servers.Home, _name + ".txt")));
         }
 
         [Fact]

@@ -165,8 +165,8 @@ namespace RentaRel.FTPS.Actions
             // 10 seconds gives 500,000 bytes per second.
             var speed = amountTransfered / timeDiff.TotalSeconds;
             // Percent is taken against the running total size, which shrinks when ignored failures
-            // are subtracted; for example 300 of 1200 bytes gives 25.
-            var percent = ((double)amountTransfered / (double)_totalUploadSize) * 100;
+            // are subtracted; for example 300 of 1200 bytes gives 25. Nothing to send is all sent.
+            var percent = _totalUploadSize > 0 ? ((double)amountTransfered / (double)_totalUploadSize) * 100 : 100;
             percent = Math.Round(percent, MidpointRounding.AwayFromZero);
             var progress = Convert.ToInt32(percent);
 
@@ -320,22 +320,29 @@ namespace RentaRel.FTPS.Actions
                 var filePath = FTPSCommon.LocalRelativeToRemote(item.RelativePath, true);
                 var relativePath = FTPSCommon.LocalRelativeToRemote((StartDirectory + item.RelativePath), true);
 
-                // Remote folders must exist before the upload; CreateSubDirectories returns to
-                // this directory when done.
-                CreateSubDirectories(ConnectionObject, filePath);
-                    
-                SendMessage("Uploading {0}....", item.FullPath);
-                
                 try
                 {
+                    // Remote folders must exist before the upload; CreateSubDirectories returns to
+                    // this directory when done, and a folder it can't make fails this file.
+                    CreateSubDirectories(ConnectionObject, filePath);
+
+                    SendMessage("Uploading {0}....", item.FullPath);
                     ConnectionObject.UploadFile(item.FullPath, relativePath);
                     _totalBytesUploaded += item.Size;
                     _filesUploaded++;
                 }
                 catch (SBSimpleFTPS.EElFTPSUnacceptedReplyError)
                 {
-                    SendMessage(String.Format("Failed to upload file '{0}'. {1}", item.FullPath, ConnectionObject.GetLastReply()), MessageType.Error);
-                    return false;
+                    if (IgnoreFailures)
+                    {
+                        SendMessage(String.Format("Failed to upload file '{0}'. {1}", item.FullPath, ConnectionObject.GetLastReply()), MessageType.Warning);
+                        _totalUploadSize -= item.Size;
+                    }
+                    else
+                    {
+                        SendMessage(String.Format("Failed to upload file '{0}'. {1}", item.FullPath, ConnectionObject.GetLastReply()), MessageType.Error);
+                        return false;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -359,7 +366,7 @@ namespace RentaRel.FTPS.Actions
 
         /// <summary>
         /// Walks down the folder part of FilePath, creating each folder and entering it, then
-        /// climbs back up the same number of levels.
+        /// climbs back up as many levels as it entered.
         /// </summary>
         private void CreateSubDirectories(FTPSObject ConnectionObject, string FilePath)
         {
@@ -369,41 +376,44 @@ namespace RentaRel.FTPS.Actions
             pathElements.RemoveAt(pathElements.Count - 1); // remove filename
             var count = 0;
 
-            foreach (var item in pathElements)
+            try
             {
-                try
+                foreach (var item in pathElements)
                 {
-                    ConnectionObject.CreateDirectory(item);
-                }
-                catch (SBSimpleFTPS.EElFTPSUnacceptedReplyError ex)
-                {
-                    // Reply 550 from the create is taken as the folder already existing, so the
-                    // walk goes on.
-                    if (ex.ErrorCode != 550) // folder may already exist.
-                        throw;
-                }
+                    try
+                    {
+                        ConnectionObject.CreateDirectory(item);
+                    }
+                    catch (SBSimpleFTPS.EElFTPSUnacceptedReplyError ex)
+                    {
+                        // Reply 550 from the create is taken as the folder already existing, so the
+                        // walk goes on.
+                        if (ex.ErrorCode != 550) // folder may already exist.
+                            throw;
+                    }
 
 
-                try
-                {
-                    ConnectionObject.ChangeDirectory(item);
+                    try
+                    {
+                        ConnectionObject.ChangeDirectory(item);
+                        // Only a folder that was entered is climbed back out of.
+                        count++;
+                    }
+                    catch (SBSimpleFTPS.EElFTPSUnacceptedReplyError ex)
+                    {
+                        if (ex.ErrorCode != 550)
+                            throw;
+                    }
                 }
-                catch (SBSimpleFTPS.EElFTPSUnacceptedReplyError ex)
-                {
-                    // If entering the folder gives 550, the directory is not changed, yet count
-                    // still goes up, so the climb back goes one level too far for that folder.
-                    if (ex.ErrorCode != 550)
-                        throw;
-                }
-
-                count++;
             }
-
-            // change back to the starting directory.
-            while (count > 0)
+            finally
             {
-                ConnectionObject.ChangeUpDirectory();
-                count--;
+                // change back to the starting directory, also when a folder could not be made.
+                while (count > 0)
+                {
+                    ConnectionObject.ChangeUpDirectory();
+                    count--;
+                }
             }
         }
 
