@@ -94,7 +94,7 @@ namespace RentaRel.Tests
             SetState("BuildAgent", 10);
 
             Assert.False(Run(Create, ("VirtualMachineName", "BuildAgent"), ("IsSaveSnapshotName", false)));
-            Assert.True(_build.Logged("error", "Failed to create snapshot for Virtual Machine - BuildAgent. Error: Job Started"));
+            Assert.True(_build.Logged("error", "Failed to create snapshot for Virtual Machine - BuildAgent. Error: The operation cannot be performed while the virtual machine is in its current state."));
             Assert.False(Run(Apply, ("VirtualMachineName", "BuildAgent"), ("IsMostRecentSnapshot", true)));
             Assert.True(_build.Logged("error", "Failed to apply snapshot '" + SeededSnapshot + "'."));
         }

@@ -96,10 +96,10 @@ namespace HyperVActions
                         int retValue = 0;
                         string errMessage = string.Empty;
                         // When the job fails, ReturnValue is still 4096 here, so this message
-                        // gives the reason for that code, not the job's own error.
+                        // gives the job's own error, not the reason for that code.
                         if (int.TryParse(mgmtOutParams["ReturnValue"].ToString(), out retValue))
                         {
-                            errMessage = string.Format("Failed to create snapshot for Virtual Machine - {0}. Error: {1}", VirtualMachineName, ReturnCode.GetReason(retValue));
+                            errMessage = string.Format("Failed to create snapshot for Virtual Machine - {0}. Error: {1}", VirtualMachineName, Utility.GetJobError(mgmtOutParams, managementScope));
                         }
                         else
                         {

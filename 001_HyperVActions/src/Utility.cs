@@ -60,5 +60,15 @@ namespace HyperVActions
 
             return (ushort)job["JobState"] == JobStateCompleted;
         }
+
+        /// <summary>
+        /// The ErrorDescription of the job that the Job path in the out parameters names.
+        /// </summary>
+        public static string GetJobError(ManagementBaseObject outParams, ManagementScope scope)
+        {
+            var job = new ManagementObject(scope, new ManagementPath((string)outParams["Job"]), null);
+            job.Get();
+            return (string)job["ErrorDescription"];
+        }
     }
 }
