@@ -16,11 +16,14 @@ namespace RentaRel.Tests
         public InMemoryHost Host { get; } = new InMemoryHost();
 
         public bool Run(string action, params (string Name, object Value)[] properties)
+            => Host.Run(InMemoryHost.CreateAction(action), Bag(properties));
+
+        public static PropertyBag Bag(params (string Name, object Value)[] properties)
         {
             var bag = new PropertyBag();
             foreach (var (name, value) in properties)
                 bag[name] = value;
-            return Host.Run(InMemoryHost.CreateAction(action), bag);
+            return bag;
         }
 
         public bool Logged(string type, string text) => Host.Log.Any(m => m.Key == type && m.Value.Contains(text));

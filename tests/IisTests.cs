@@ -137,12 +137,9 @@ namespace RentaRel.Tests
             Assert.True(_build.Logged("error", "Could not create the new application. The site with name 'Nope' does not exist"));
 
             // The host checks a step before it runs it; an index that no longer expands to a number at run time fails the step.
-            var properties = new PropertyBag { ["UseWebsiteIndex"] = true, ["WebsiteIndex"] = "%Index%", ["Path"] = "/api" };
-            foreach (var (name, value) in Server)
-                properties[name] = value;
             var delete = InMemoryHost.CreateAction(Actions + "DeleteApplication");
             delete.Context = _build.Host;
-            delete.Properties = properties;
+            delete.Properties = Build.Bag(Server.Concat(new (string, object)[] { ("UseWebsiteIndex", true), ("WebsiteIndex", "%Index%"), ("Path", "/api") }).ToArray());
             _build.Host.Variables["Index"] = "1";
             delete.Validate();
             _build.Host.Variables["Index"] = "none";

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -16,19 +17,20 @@ namespace RentaRel.Tests
 
         private RebexClient Client(string shellType = "bash", string password = Servers.Password)
         {
-            var client = new RebexClient { Server = "localhost", Port = Servers.SshPort, UserName = Servers.User, Password = password, ShellType = shellType, ServerFingerprint = HostFingerprint() };
+            var client = new RebexClient { Server = "localhost", Port = Servers.SshPort, UserName = Servers.User, Password = password, ShellType = shellType, ServerFingerprint = HostFingerprint.Value };
             client.OnLog += _log.Add;
             client.OnError += _errors.Add;
             return client;
         }
 
-        private static string HostFingerprint()
+        /// <summary>Read once from the host key that tests/servers.sh made.</summary>
+        private static readonly Lazy<string> HostFingerprint = new Lazy<string>(() =>
         {
             var keygen = Process.Start(new ProcessStartInfo("ssh-keygen", "-l -E md5 -f " + Path.Combine(Servers.Folder, "ssh_host_ed25519_key.pub")) { RedirectStandardOutput = true });
             var output = keygen.StandardOutput.ReadToEnd();
             keygen.WaitForExit();
             return output.Split(' ')[1].Substring("MD5:".Length);
-        }
+        });
 
         [Fact]
         public void OpenByPasswordAndRunCommands()
@@ -76,7 +78,7 @@ namespace RentaRel.Tests
 
             client.ServerFingerprint = null;
             Assert.False(client.Open());
-            Assert.Contains("No server fingerprint specified, the server's fingerprint " + HostFingerprint().Replace(":", "") + " was not accepted", _log);
+            Assert.Contains("No server fingerprint specified, the server's fingerprint " + HostFingerprint.Value.Replace(":", "") + " was not accepted", _log);
             Assert.Equal(2, _errors.Count);
         }
 
