@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
-using System.Security;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -35,7 +34,7 @@ namespace IIS.Actions.IIS7.API
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -48,7 +47,7 @@ namespace IIS.Actions.IIS7.API
             if (disposing && this._applicationObject != null)
             {
                 this._applicationObject.Dispose();
-                this._applicationObject = (ManagementObject)null;
+                this._applicationObject = null;
             }
             this._disposed = true;
         }
@@ -56,13 +55,13 @@ namespace IIS.Actions.IIS7.API
         public string ApplicationPool
         {
             get => this._applicationObject.GetPropertyValue(nameof(ApplicationPool)) as string;
-            set => this._applicationObject.SetPropertyValue(nameof(ApplicationPool), (object)value);
+            set => this._applicationObject.SetPropertyValue(nameof(ApplicationPool), value);
         }
 
         public string EnabledProtocols
         {
             get => this._applicationObject.GetPropertyValue(nameof(EnabledProtocols)) as string;
-            set => this._applicationObject.SetPropertyValue(nameof(EnabledProtocols), (object)value);
+            set => this._applicationObject.SetPropertyValue(nameof(EnabledProtocols), value);
         }
 
         public string Path => this._applicationObject.GetPropertyValue(nameof(Path)) as string;
@@ -77,16 +76,16 @@ namespace IIS.Actions.IIS7.API
         {
             // The query is lazy: it runs, and wrappers are built, only when the result is
             // enumerated, and again on each enumeration.
-            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", (object)"Application", (object)"SiteName", (object)Connection.EscapeQueryValue(siteName)))).Get().Cast<ManagementObject>();
-            return source.Select<ManagementObject, Application>(applicationObject => new Application(applicationObject));
+            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", "Application", "SiteName", Connection.EscapeQueryValue(siteName)))).Get().Cast<ManagementObject>();
+            return source.Select(applicationObject => new Application(applicationObject));
         }
 
         public static Application Find(Connection connection, string siteName, string path)
         {
             // Only the first match is returned, and the loop exits on it.
-            foreach (ManagementObject applicationObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}' AND {3} = '{4}'", (object)nameof(Application), (object)"SiteName", (object)Connection.EscapeQueryValue(siteName), (object)nameof(Path), (object)Connection.EscapeQueryValue(path)))).Get().Cast<ManagementObject>())
+            foreach (ManagementObject applicationObject in new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}' AND {3} = '{4}'", nameof(Application), "SiteName", Connection.EscapeQueryValue(siteName), nameof(Path), Connection.EscapeQueryValue(path)))).Get().Cast<ManagementObject>())
                 return new Application(applicationObject);
-            throw new ManagementException(string.Format("The application with path '{0}' that belongs to site '{1}' does not exist on the connected IIS service.", (object)path, (object)siteName));
+            throw new ManagementException(string.Format("The application with path '{0}' that belongs to site '{1}' does not exist on the connected IIS service.", path, siteName));
         }
 
         public static Application Create(
@@ -97,11 +96,11 @@ namespace IIS.Actions.IIS7.API
         {
             // The WMI Create method takes its arguments by position: application path, site name,
             // physical path.
-            new ManagementClass(connection.Scope, new ManagementPath(nameof(Application)), new ObjectGetOptions()).InvokeMethod("Create", new object[3]
+            new ManagementClass(connection.Scope, new ManagementPath(nameof(Application)), new ObjectGetOptions()).InvokeMethod("Create", new object[]
             {
-        (object) applicationPath,
-        (object) siteName,
-                (object)physicalPath
+                applicationPath,
+                siteName,
+                physicalPath
             });
             // The new instance is read back by query, so it throws if the create did not produce a
             // matching entry.

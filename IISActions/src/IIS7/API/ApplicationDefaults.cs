@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using System.Security;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -18,24 +17,24 @@ namespace IIS.Actions.IIS7.API
             this._applicationDefaultsObject = applicationDefaultsObject;
         }
 
-        public ManagementBaseObject ApplicationsDefaultObject => this._applicationDefaultsObject;
+        public ManagementBaseObject ApplicationDefaultsObject => this._applicationDefaultsObject;
 
         public string ApplicationPool
         {
             get => this._applicationDefaultsObject.GetPropertyValue(nameof(ApplicationPool)) as string;
-            set => this._applicationDefaultsObject.SetPropertyValue(nameof(ApplicationPool), (object)value);
+            set => this._applicationDefaultsObject.SetPropertyValue(nameof(ApplicationPool), value);
         }
 
         public string EnabledProtocols
         {
             get => this._applicationDefaultsObject.GetPropertyValue(nameof(EnabledProtocols)) as string;
-            set => this._applicationDefaultsObject.SetPropertyValue(nameof(EnabledProtocols), (object)value);
+            set => this._applicationDefaultsObject.SetPropertyValue(nameof(EnabledProtocols), value);
         }
 
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -48,7 +47,7 @@ namespace IIS.Actions.IIS7.API
                 return;
             if (disposing)
                 this._applicationDefaultsObject?.Dispose();
-            this._applicationDefaultsObject = (ManagementBaseObject)null;
+            this._applicationDefaultsObject = null;
             this._disposed = true;
         }
     }

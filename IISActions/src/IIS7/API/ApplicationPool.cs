@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
-using System.Security;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -46,7 +45,7 @@ namespace IIS.Actions.IIS7.API
         public string Name => this._applicationPoolObject.GetPropertyValue(nameof(Name)) as string;
 
         public RuntimeState GetState()
-            => (RuntimeState)(uint)this._applicationPoolObject.InvokeMethod(nameof(GetState), (object[])null);
+            => (RuntimeState)(uint)this._applicationPoolObject.InvokeMethod(nameof(GetState), null);
 
         public PipelineMode PipelineMode
         {
@@ -56,20 +55,20 @@ namespace IIS.Actions.IIS7.API
             }
             set
             {
-                this._applicationPoolObject.SetPropertyValue("ManagedPipelineMode", (object)(int)value);
+                this._applicationPoolObject.SetPropertyValue("ManagedPipelineMode", (int)value);
             }
         }
 
         public string FrameworkVersion
         {
             get => this._applicationPoolObject.GetPropertyValue("ManagedRuntimeVersion") as string;
-            set => this._applicationPoolObject.SetPropertyValue("ManagedRuntimeVersion", (object)value);
+            set => this._applicationPoolObject.SetPropertyValue("ManagedRuntimeVersion", value);
         }
 
         public bool Enable32BitAppOnWin64
         {
             get => (bool)this._applicationPoolObject.GetPropertyValue("Enable32BitAppOnWin64");
-            set => this._applicationPoolObject.SetPropertyValue("Enable32BitAppOnWin64", (object)value);
+            set => this._applicationPoolObject.SetPropertyValue("Enable32BitAppOnWin64", value);
         }
 
         /// <summary>
@@ -82,13 +81,13 @@ namespace IIS.Actions.IIS7.API
         /// Start, Stop and Recycle invoke WMI methods directly and need no CommitChanges.
         /// </summary>
         public void Start()
-            => this._applicationPoolObject.InvokeMethod(nameof(Start), (object[])null);
+            => this._applicationPoolObject.InvokeMethod(nameof(Start), null);
 
         public void Stop()
-            => this._applicationPoolObject.InvokeMethod(nameof(Stop), (object[])null);
+            => this._applicationPoolObject.InvokeMethod(nameof(Stop), null);
 
         public void Recycle()
-            => this._applicationPoolObject.InvokeMethod(nameof(Recycle), (object[])null);
+            => this._applicationPoolObject.InvokeMethod(nameof(Recycle), null);
 
         public void Delete() => this._applicationPoolObject.Delete();
 
@@ -97,7 +96,7 @@ namespace IIS.Actions.IIS7.API
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -106,26 +105,26 @@ namespace IIS.Actions.IIS7.API
                 return;
             if (disposing)
                 this._applicationPoolObject?.Dispose();
-            this._applicationPoolObject = (ManagementObject)null;
+            this._applicationPoolObject = null;
             this._disposed = true;
         }
 
         public static IEnumerable<ApplicationPool> Enumerate(Connection connection)
         {
             // Lazy query: each enumeration runs it again and builds new wrappers.
-            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0}", (object)nameof(ApplicationPool)))).Get().Cast<ManagementObject>();
-            return source.Select<ManagementObject, ApplicationPool>(applicationPoolObject => new ApplicationPool(applicationPoolObject));
+            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0}", nameof(ApplicationPool)))).Get().Cast<ManagementObject>();
+            return source.Select(applicationPoolObject => new ApplicationPool(applicationPoolObject));
         }
 
         public static ApplicationPool Find(Connection connection, string name)
         {
             // The first match is returned; if there is none, the throw below runs.
-            foreach (ManagementObject applicationPoolObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", (object)nameof(ApplicationPool), (object)"Name", (object)Connection.EscapeQueryValue(name)))).Get().Cast<ManagementObject>())
+            foreach (ManagementObject applicationPoolObject in new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", nameof(ApplicationPool), "Name", Connection.EscapeQueryValue(name)))).Get().Cast<ManagementObject>())
             {
-                Log.SendMessage(LogLevel.Information, "Application pool with name '{0}' found.", (object)name);
+                Log.SendMessage(LogLevel.Information, "Application pool with name '{0}' found.", name);
                 return new ApplicationPool(applicationPoolObject);
             }
-            throw new ManagementException(string.Format("The application pool with name '{0}' does not exist on the connected IIS service.", (object)name));
+            throw new ManagementException(string.Format("The application pool with name '{0}' does not exist on the connected IIS service.", name));
         }
 
         /// <summary>
@@ -134,21 +133,21 @@ namespace IIS.Actions.IIS7.API
         /// </summary>
         internal static bool Exists(Connection connection, string name)
         {
-            if (!new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", (object)nameof(ApplicationPool), (object)"Name", (object)Connection.EscapeQueryValue(name)))).Get().Cast<ManagementObject>().Any<ManagementObject>())
+            if (!new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", nameof(ApplicationPool), "Name", Connection.EscapeQueryValue(name)))).Get().Cast<ManagementObject>().Any())
                 return false;
-            Log.SendMessage(LogLevel.Information, string.Format("Application Pool with name '{0}' found.", (object)name));
+            Log.SendMessage(LogLevel.Information, string.Format("Application Pool with name '{0}' found.", name));
             return true;
         }
 
         public static ApplicationPool Create(Connection connection, string name, bool autoStart)
         {
             // Arguments are positional: name, then autoStart.
-            new ManagementClass(connection.Scope, new ManagementPath(nameof(ApplicationPool)), new ObjectGetOptions()).InvokeMethod("Create", new object[2]
+            new ManagementClass(connection.Scope, new ManagementPath(nameof(ApplicationPool)), new ObjectGetOptions()).InvokeMethod("Create", new object[]
             {
-        (object) name,
-                (object)autoStart
+                name,
+                autoStart
             });
-            Log.SendMessage(LogLevel.Information, "Created new application pool with name '{0}'.", (object)name);
+            Log.SendMessage(LogLevel.Information, "Created new application pool with name '{0}'.", name);
             // Re-fetched by name so the caller gets a live instance; it throws if the pool cannot
             // be found.
             return ApplicationPool.Find(connection, name);

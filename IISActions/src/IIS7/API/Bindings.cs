@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using System.Security;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -33,23 +32,22 @@ namespace IIS.Actions.IIS7.API
             // Defaults: a blank address becomes "*", a null port 80, a null host header empty, and
             // a blank protocol "HTTP".
             address = string.IsNullOrEmpty(address) ? "*" : address;
-            int? nullable = port;
-            port = nullable.HasValue ? new int?(nullable.GetValueOrDefault()) : new int?(80);
+            port = port ?? 80;
             hostHeader = hostHeader ?? string.Empty;
             protocol = string.IsNullOrEmpty(protocol) ? "HTTP" : protocol;
             ManagementClass managementClass = new ManagementClass(connection.Scope, new ManagementPath("BindingElement"), new ObjectGetOptions());
             ManagementObject instance = managementClass.CreateInstance();
             if (instance == null)
                 throw new Exception("Failed to create binding object.");
-            instance.SetPropertyValue("BindingInformation", (object)string.Format("{0}:{1}:{2}", (object)address, (object)port, (object)hostHeader));
-            instance.SetPropertyValue(nameof(Protocol), (object)protocol);
+            instance.SetPropertyValue("BindingInformation", string.Format("{0}:{1}:{2}", address, port, hostHeader));
+            instance.SetPropertyValue(nameof(Protocol), protocol);
             return new Bindings(instance);
         }
 
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -58,7 +56,7 @@ namespace IIS.Actions.IIS7.API
                 return;
             if (disposing)
                 this._bindingsObject?.Dispose();
-            this._bindingsObject = (ManagementObject)null;
+            this._bindingsObject = null;
             this._disposed = true;
         }
     }

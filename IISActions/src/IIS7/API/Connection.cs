@@ -2,7 +2,6 @@ using System;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Security;
-using System.Threading;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -56,11 +55,11 @@ namespace IIS.Actions.IIS7.API
         {
             // A blank hostname gives "root\WebAdministration" (local); "web1" gives
             // "\\web1\root\WebAdministration".
-            ManagementScope scope = new ManagementScope(string.Format("{0}{1}", string.IsNullOrEmpty(hostname) ? (object)string.Empty : (object)string.Format("\\\\{0}\\", (object)hostname), (object)"root\\WebAdministration"), connectionOptions);
+            ManagementScope scope = new ManagementScope(string.Format("{0}{1}", string.IsNullOrEmpty(hostname) ? string.Empty : string.Format("\\\\{0}\\", hostname), WmiWebAdministration), connectionOptions);
             // Connecting here makes a bad host or bad credentials fail in the constructor rather
             // than on the first query.
             scope.Connect();
-            Log.SendMessage(LogLevel.Information, "Connected to IIS server on '{0}'.", (object)(string.IsNullOrEmpty(hostname) ? "localhost" : hostname));
+            Log.SendMessage(LogLevel.Information, "Connected to IIS server on '{0}'.", string.IsNullOrEmpty(hostname) ? "localhost" : hostname);
             return scope;
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using System.Security;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -36,25 +35,25 @@ namespace IIS.Actions.IIS7.API
         {
             ManagementBaseObject processModel = this.GetProcessModel();
             processModel.SetPropertyValue(propertyName, value);
-            this._applicationPool.SetPropertyValue("ProcessModel", (object)processModel);
+            this._applicationPool.SetPropertyValue("ProcessModel", processModel);
         }
 
         public ProcessModelIdentityType IdentityType
         {
             get => (ProcessModelIdentityType)(uint)this.GetProcessModel().GetPropertyValue("IdentityType");
-            set => this.SetProcessModelValue("IdentityType", (object)(uint)value);
+            set => this.SetProcessModelValue("IdentityType", (uint)value);
         }
 
         public string UserName
         {
             get => this.GetProcessModel().GetPropertyValue(nameof(UserName)) as string;
-            set => this.SetProcessModelValue(nameof(UserName), (object)value);
+            set => this.SetProcessModelValue(nameof(UserName), value);
         }
 
         public string Password
         {
             get => this.GetProcessModel().GetPropertyValue(nameof(Password)) as string;
-            set => this.SetProcessModelValue(nameof(Password), (object)value);
+            set => this.SetProcessModelValue(nameof(Password), value);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -65,19 +64,19 @@ namespace IIS.Actions.IIS7.API
             // too.
             if (disposing)
                 this._applicationPool?.Dispose();
-            this._applicationPool = (ManagementBaseObject)null;
+            this._applicationPool = null;
             this._disposed = true;
         }
 
         public ProcessModel(ManagementObject managementObject)
         {
-            this._applicationPool = (ManagementBaseObject)managementObject;
+            this._applicationPool = managementObject;
         }
 
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
     }
 }

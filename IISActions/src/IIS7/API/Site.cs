@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
-using System.Security;
 using System.Threading;
 
 namespace IIS.Actions.IIS7.API
@@ -34,13 +33,13 @@ namespace IIS.Actions.IIS7.API
         }
 
         public RuntimeState GetState()
-            => (RuntimeState)(uint)this._siteObject.InvokeMethod(nameof(GetState), (object[])null);
+            => (RuntimeState)(uint)this._siteObject.InvokeMethod(nameof(GetState), null);
 
         public void Stop()
-            => this._siteObject.InvokeMethod(nameof(Stop), (object[])null);
+            => this._siteObject.InvokeMethod(nameof(Stop), null);
 
         public void Start()
-            => this._siteObject.InvokeMethod(nameof(Start), (object[])null);
+            => this._siteObject.InvokeMethod(nameof(Start), null);
 
         /// <summary>
         /// Stops the site, then polls its state up to five times, two seconds apart, about ten
@@ -48,16 +47,16 @@ namespace IIS.Actions.IIS7.API
         /// </summary>
         public void Restart()
         {
-            int num1 = 5;
-            int num2 = 0;
+            int maxChecks = 5;
+            int checks = 0;
             this.Stop();
             while (this.GetState() != RuntimeState.Stopped)
             {
                 // Throws instead of starting a site that is still stopping; the site is then left
                 // stopping or stopped.
-                if (num2 >= num1)
-                    throw new ManagementException(string.Format("The site '{0}' did not stop within the allocated time.", (object)this.Name));
-                ++num2;
+                if (checks >= maxChecks)
+                    throw new ManagementException(string.Format("The site '{0}' did not stop within the allocated time.", this.Name));
+                ++checks;
                 Thread.Sleep(2000);
             }
             this.Start();
@@ -76,14 +75,14 @@ namespace IIS.Actions.IIS7.API
         {
             // Arguments are positional: name, an array of binding elements (only one here),
             // physical path, autoStart.
-            new ManagementClass(connection.Scope, new ManagementPath(nameof(Site)), new ObjectGetOptions()).InvokeMethod("Create", new object[4]
+            new ManagementClass(connection.Scope, new ManagementPath(nameof(Site)), new ObjectGetOptions()).InvokeMethod("Create", new object[]
             {
-        (object) name,
-        (object) new object[1]{ (object) binding.BindingsObject },
-        (object) path,
-                (object) autoStart
+                name,
+                new object[] { binding.BindingsObject },
+                path,
+                autoStart
             });
-            Log.SendMessage(LogLevel.Information, "Created new web site with name '{0}'.", (object)name);
+            Log.SendMessage(LogLevel.Information, "Created new web site with name '{0}'.", name);
             return Site.Find(connection, name);
         }
 
@@ -91,42 +90,42 @@ namespace IIS.Actions.IIS7.API
         {
             // Returns the first site whose name matches; the query is case-sensitive only as far
             // as the server is.
-            foreach (ManagementObject siteObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", (object)nameof(Site), (object)"Name", (object)Connection.EscapeQueryValue(name)))).Get().Cast<ManagementObject>())
+            foreach (ManagementObject siteObject in new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", nameof(Site), "Name", Connection.EscapeQueryValue(name)))).Get().Cast<ManagementObject>())
             {
-                Log.SendMessage(LogLevel.Information, "Web site matching name '{0}' found.", (object)name);
+                Log.SendMessage(LogLevel.Information, "Web site matching name '{0}' found.", name);
                 return new Site(siteObject);
             }
-            throw new ManagementException(string.Format("The site with name '{0}' does not exist on the connected IIS service.", (object)name));
+            throw new ManagementException(string.Format("The site with name '{0}' does not exist on the connected IIS service.", name));
         }
 
         public static Site Find(Connection connection, int id)
         {
             // The ID is inserted as a number, unquoted, so no escaping is needed.
-            foreach (ManagementObject siteObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = {2}", (object)nameof(Site), (object)"ID", (object)id))).Get().Cast<ManagementObject>())
+            foreach (ManagementObject siteObject in new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = {2}", nameof(Site), "ID", id))).Get().Cast<ManagementObject>())
             {
-                Log.SendMessage(LogLevel.Information, "Web site with ID '{0}' found.", (object)id);
+                Log.SendMessage(LogLevel.Information, "Web site with ID '{0}' found.", id);
                 return new Site(siteObject);
             }
-            throw new ManagementException(string.Format("The site with ID '{0}' does not exist on the connected IIS service.", (object)id));
+            throw new ManagementException(string.Format("The site with ID '{0}' does not exist on the connected IIS service.", id));
         }
 
         internal static bool Exists(Connection connection, string name)
         {
             // This query uses double quotes, while the others use single quotes; EscapeQueryValue
             // escapes both kinds.
-            return new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = \"{2}\"", (object)nameof(Site), (object)"Name", (object)Connection.EscapeQueryValue(name)))).Get().Count > 0;
+            return new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = \"{2}\"", nameof(Site), "Name", Connection.EscapeQueryValue(name)))).Get().Count > 0;
         }
 
         public static IEnumerable<Site> Enumerate(Connection connection)
         {
-            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0}", (object)nameof(Site)))).Get().Cast<ManagementObject>();
-            return source.Select<ManagementObject, Site>(siteObject => new Site(siteObject));
+            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0}", nameof(Site)))).Get().Cast<ManagementObject>();
+            return source.Select(siteObject => new Site(siteObject));
         }
 
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -138,12 +137,12 @@ namespace IIS.Actions.IIS7.API
                 if (this._siteObject != null)
                 {
                     this._siteObject.Dispose();
-                    this._siteObject = (ManagementObject)null;
+                    this._siteObject = null;
                 }
                 if (this._cachedApplicationDefaults != null)
                 {
                     this._cachedApplicationDefaults.Dispose();
-                    this._cachedApplicationDefaults = (ApplicationDefaults)null;
+                    this._cachedApplicationDefaults = null;
                 }
             }
             this._disposed = true;

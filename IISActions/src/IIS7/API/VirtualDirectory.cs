@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Management;
-using System.Security;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -24,7 +23,7 @@ namespace IIS.Actions.IIS7.API
         public bool AllowSubDirConfig
         {
             get => (bool)this._virtualDirectoryObject.GetPropertyValue(nameof(AllowSubDirConfig));
-            set => this._virtualDirectoryObject.SetPropertyValue(nameof(AllowSubDirConfig), (object)value);
+            set => this._virtualDirectoryObject.SetPropertyValue(nameof(AllowSubDirConfig), value);
         }
 
         public string ApplicationPath => this._virtualDirectoryObject.GetPropertyValue(nameof(ApplicationPath)) as string;
@@ -34,7 +33,7 @@ namespace IIS.Actions.IIS7.API
         public string PhysicalPath
         {
             get => this._virtualDirectoryObject.GetPropertyValue(nameof(PhysicalPath)) as string;
-            set => this._virtualDirectoryObject.SetPropertyValue(nameof(PhysicalPath), (object)value);
+            set => this._virtualDirectoryObject.SetPropertyValue(nameof(PhysicalPath), value);
         }
 
         public string SiteName => this._virtualDirectoryObject.GetPropertyValue(nameof(SiteName)) as string;
@@ -46,7 +45,7 @@ namespace IIS.Actions.IIS7.API
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -56,7 +55,7 @@ namespace IIS.Actions.IIS7.API
             if (disposing && this._virtualDirectoryObject != null)
             {
                 this._virtualDirectoryObject.Dispose();
-                this._virtualDirectoryObject = (ManagementObject)null;
+                this._virtualDirectoryObject = null;
             }
             this._disposed = true;
         }
@@ -65,20 +64,20 @@ namespace IIS.Actions.IIS7.API
         {
             // Site name and path must both match, and the application path when one is given; the
             // first hit is returned.
-            string applicationCondition = applicationPath == null ? string.Empty : string.Format(" AND {0} = '{1}'", (object)nameof(ApplicationPath), (object)Connection.EscapeQueryValue(applicationPath));
-            foreach (ManagementObject virtualDirectoryObject in new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}' AND {3} = '{4}'", (object)nameof(VirtualDirectory), (object)"SiteName", (object)Connection.EscapeQueryValue(siteName), (object)nameof(Path), (object)Connection.EscapeQueryValue(path)) + applicationCondition)).Get().Cast<ManagementObject>())
+            string applicationCondition = applicationPath == null ? string.Empty : string.Format(" AND {0} = '{1}'", nameof(ApplicationPath), Connection.EscapeQueryValue(applicationPath));
+            foreach (ManagementObject virtualDirectoryObject in new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}' AND {3} = '{4}'", nameof(VirtualDirectory), "SiteName", Connection.EscapeQueryValue(siteName), nameof(Path), Connection.EscapeQueryValue(path)) + applicationCondition)).Get().Cast<ManagementObject>())
             {
-                Log.SendMessage(LogLevel.Information, "Virtual directory with path '{0}' found.", (object)path);
+                Log.SendMessage(LogLevel.Information, "Virtual directory with path '{0}' found.", path);
                 return new VirtualDirectory(virtualDirectoryObject);
             }
-            throw new ManagementException(string.Format("The virtual directory with path '{0}' that belongs to site '{1}' does not exist on the connected IIS service.", (object)path, (object)siteName));
+            throw new ManagementException(string.Format("The virtual directory with path '{0}' that belongs to site '{1}' does not exist on the connected IIS service.", path, siteName));
         }
 
         public static IEnumerable<VirtualDirectory> Enumerate(Connection connection, string siteName)
         {
             // Lazy query, run again on each enumeration.
-            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, (ObjectQuery)new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", (object)nameof(VirtualDirectory), (object)"SiteName", (object)Connection.EscapeQueryValue(siteName)))).Get().Cast<ManagementObject>();
-            return source.Select<ManagementObject, VirtualDirectory>(virtualDirectoryObject => new VirtualDirectory(virtualDirectoryObject));
+            IEnumerable<ManagementObject> source = new ManagementObjectSearcher(connection.Scope, new SelectQuery(string.Format("SELECT * FROM {0} WHERE {1} = '{2}'", nameof(VirtualDirectory), "SiteName", Connection.EscapeQueryValue(siteName)))).Get().Cast<ManagementObject>();
+            return source.Select(virtualDirectoryObject => new VirtualDirectory(virtualDirectoryObject));
         }
 
         public static VirtualDirectory Create(
@@ -90,14 +89,14 @@ namespace IIS.Actions.IIS7.API
         {
             // Argument order differs from Application.Create: virtual directory path, application
             // path, physical path, site name.
-            new ManagementClass(connection.Scope, new ManagementPath(nameof(VirtualDirectory)), new ObjectGetOptions()).InvokeMethod("Create", new object[4]
+            new ManagementClass(connection.Scope, new ManagementPath(nameof(VirtualDirectory)), new ObjectGetOptions()).InvokeMethod("Create", new object[]
             {
-        (object) virtualDirectoryPath,
-        (object) applicationPath,
-        (object) physicalPath,
-                (object)siteName
+                virtualDirectoryPath,
+                applicationPath,
+                physicalPath,
+                siteName
             });
-            Log.SendMessage(LogLevel.Information, "Created new virtual directory for path '{0}'.", (object)virtualDirectoryPath);
+            Log.SendMessage(LogLevel.Information, "Created new virtual directory for path '{0}'.", virtualDirectoryPath);
             // Looked up by site name, virtual directory path and application path, since another
             // application of the site may have a directory with the same path.
             return VirtualDirectory.Find(connection, siteName, virtualDirectoryPath, applicationPath);

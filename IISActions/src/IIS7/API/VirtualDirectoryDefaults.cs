@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using System.Security;
 
 namespace IIS.Actions.IIS7.API
 {
@@ -23,25 +22,25 @@ namespace IIS.Actions.IIS7.API
         public bool AllowSubDirConfig
         {
             get => (bool)this._virtualDirectoryDefaultsObject.GetPropertyValue(nameof(AllowSubDirConfig));
-            set => this._virtualDirectoryDefaultsObject.SetPropertyValue(nameof(AllowSubDirConfig), (object)value);
+            set => this._virtualDirectoryDefaultsObject.SetPropertyValue(nameof(AllowSubDirConfig), value);
         }
 
         public string Path
         {
             get => this._virtualDirectoryDefaultsObject.GetPropertyValue(nameof(Path)) as string;
-            set => this._virtualDirectoryDefaultsObject.SetPropertyValue(nameof(Path), (object)value);
+            set => this._virtualDirectoryDefaultsObject.SetPropertyValue(nameof(Path), value);
         }
 
         public string PhysicalPath
         {
             get => this._virtualDirectoryDefaultsObject.GetPropertyValue(nameof(PhysicalPath)) as string;
-            set => this._virtualDirectoryDefaultsObject.SetPropertyValue(nameof(PhysicalPath), (object)value);
+            set => this._virtualDirectoryDefaultsObject.SetPropertyValue(nameof(PhysicalPath), value);
         }
 
         public void Dispose()
         {
             this.Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -53,7 +52,7 @@ namespace IIS.Actions.IIS7.API
             if (disposing && this._virtualDirectoryDefaultsObject != null)
             {
                 this._virtualDirectoryDefaultsObject.Dispose();
-                this._virtualDirectoryDefaultsObject = (ManagementBaseObject)null;
+                this._virtualDirectoryDefaultsObject = null;
             }
             this._disposed = true;
         }
