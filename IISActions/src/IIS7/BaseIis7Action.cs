@@ -52,7 +52,7 @@ namespace IIS.Actions.IIS7
             get {
                 // Expansion is skipped for null or empty values, so an unset hostname stays null
                 // or empty.
-                string result = UseGlobalServerSettings ? base.GetOptionString(OptionsCategory, OptionsName, PropertyHostname) : base.GetString(PropertyHostname);
+                string result = UseGlobalServerSettings ? base.GetOptionString(OptionsCategory, OptionsName, OptionsPropertyHostname) : base.GetString(PropertyHostname);
                 if (!String.IsNullOrEmpty(result))
                     result = base.ExpandExpression(result);
                 return result;
@@ -65,7 +65,7 @@ namespace IIS.Actions.IIS7
         protected string Username {
             get
             {
-                string result = UseGlobalAuthenticationSettings ? base.GetOptionString(OptionsCategory, OptionsName, PropertyUsername) : base.GetString(PropertyUsername);
+                string result = UseGlobalAuthenticationSettings ? base.GetOptionString(OptionsCategory, OptionsName, OptionsPropertyUsername) : base.GetString(PropertyUsername);
                 if (!String.IsNullOrEmpty(result))
                     result = base.ExpandExpression(result);
                 return result;
@@ -81,7 +81,7 @@ namespace IIS.Actions.IIS7
             {
                 // The same flag that picks the global username also picks the global password, so
                 // they always come from the same place.
-                string result = UseGlobalAuthenticationSettings ? base.GetOptionString(OptionsCategory, OptionsName, PropertyPassword) : base.GetString(PropertyPassword);
+                string result = UseGlobalAuthenticationSettings ? base.GetOptionString(OptionsCategory, OptionsName, OptionsPropertyPassword) : base.GetString(PropertyPassword);
                 if (!String.IsNullOrEmpty(result))
                 {
                     // Decrypt first, then expand, so variables inside the stored password are

@@ -12,11 +12,11 @@ namespace IIS.Actions.IIS7
     public sealed class CreateApplicationPool : BaseIis7Action
     {
         const string PropertyName = "Name";
-        const string PropertyAutStart = "AutoStart";
+        const string PropertyAutoStart = "AutoStart";
         const string PropertyPipelineMode = "PipelineMode";
         const string PropertyFrameworkVersion = "FrameworkVersion";
         const string PropertyEnable32BitAppOnWin64 = "Enable32BitAppOnWin64";
-        const string PropertySetIndentity = "SetIdentity";
+        const string PropertySetIdentity = "SetIdentity";
         const string PropertyIdentityType = "IdentityType";
         const string PropertyIdentityUserName = "IdentityUserName";
         const string PropertyIdentityPassword = "IdentityPassword";
@@ -30,7 +30,7 @@ namespace IIS.Actions.IIS7
 
         private bool AutoStart
         {
-            get { return (bool)GetProperty(PropertyAutStart); }
+            get { return (bool)GetProperty(PropertyAutoStart); }
         }
 
         private string FrameworkVersion
@@ -52,7 +52,7 @@ namespace IIS.Actions.IIS7
 
         private bool SetIdentity
         {
-            get { return (bool)GetProperty(PropertySetIndentity); }
+            get { return (bool)GetProperty(PropertySetIdentity); }
         }
 
         private int IdentityType
@@ -98,7 +98,7 @@ namespace IIS.Actions.IIS7
 
                     // Only identityType 3 takes a username and password; for any other type the
                     // credentials are not written.
-                    if (IdentityType == 3)
+                    if (IdentityType == (int)API.ProcessModelIdentityType.SpecificUser)
                     {
                         processModel.SetPropertyValue("userName", IdentityUserName);
                         processModel.SetPropertyValue("password", IdentityPassword);
@@ -114,11 +114,11 @@ namespace IIS.Actions.IIS7
                     applicationPool.FrameworkVersion = FrameworkVersion;
                 applicationPool.CommitChanges();
 
-                Context.SendLogMessage(string.Format("Created new application pool with name '{0}'.", Name), RentaRel.CustomActionApi.Interop.StatusType.success);
+                Context.SendLogMessage(string.Format("Created new application pool with name '{0}'.", Name), StatusType.success);
             }
             catch (Exception ex)
             {
-                Context.SendLogMessage("Could not create the new application pool. " + ex.Message, RentaRel.CustomActionApi.Interop.StatusType.error);
+                Context.SendLogMessage("Could not create the new application pool. " + ex.Message, StatusType.error);
                 return false;
             }
 

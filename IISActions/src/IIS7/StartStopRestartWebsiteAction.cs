@@ -63,9 +63,9 @@ namespace IIS.Actions.IIS7
                 {
                     // Both Find overloads throw ManagementException when nothing matches, which
                     // the catch below turns into a logged error and a false result.
-                    IIS.Actions.IIS7.API.Site website = UseWebsiteIndex
-                        ? IIS.Actions.IIS7.API.Site.Find(Connection, WebsiteIndex.Value)
-                        : IIS.Actions.IIS7.API.Site.Find(Connection, WebsiteName);
+                    Site website = UseWebsiteIndex
+                        ? Site.Find(Connection, WebsiteIndex.Value)
+                        : Site.Find(Connection, WebsiteName);
 
                     // An enum value outside the three cases falls through silently and still
                     // counts as success.
