@@ -375,9 +375,8 @@ namespace HyperVActions
             // Msvm_VirtualSystemsettingData, not only the ones linked through
             // Msvm_PreviousSettingData.
             ManagementObjectCollection allSnapshots = vm.GetRelated("Msvm_VirtualSystemsettingData");
-            foreach (ManagementObject managementObject in allSnapshots)
+            foreach (ManagementObject wmiSnapshot in allSnapshots)
             {
-                ManagementObject wmiSnapshot = managementObject;
                 // The name match ignores case, and the first match wins when names repeat. A
                 // setting with no ElementName throws here.
                 if (string.Equals(snapshotName.ToLower(), wmiSnapshot["ElementName"].ToString().ToLower()))

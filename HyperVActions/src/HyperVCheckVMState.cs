@@ -122,7 +122,7 @@ namespace HyperVActions
                 {
                     // The name match ignores case. A match whose EnabledState is null or not an
                     // integer is skipped, and the search goes on.
-                    if (string.Equals(VirtualMachineName.ToLower(), managementObject["ElementName"].ToString().ToLower()) == true)
+                    if (string.Equals(VirtualMachineName.ToLower(), managementObject["ElementName"].ToString().ToLower()))
                     {
                         if (managementObject["ElementName"] != null && managementObject["EnabledState"] != null)
                         {
