@@ -43,7 +43,7 @@ namespace RentaRel.FTPS.Actions
             // caught here.
             if (String.IsNullOrEmpty(Directory))
             {
-                SendMessage("Directory value is empty.", RentaRel.CustomActionApi.MessageType.Error);
+                SendMessage("Directory value is empty.", MessageType.Error);
                 return false;
             }
 
@@ -51,7 +51,7 @@ namespace RentaRel.FTPS.Actions
             {
                 SendMessage("Changing remote directory to '{0}'...", Directory);
                 ConnectionObject.ChangeDirectory(Directory);
-                SendMessage("Changed directory successfully.", RentaRel.CustomActionApi.MessageType.Complete);
+                SendMessage("Changed directory successfully.", MessageType.Complete);
                 return true;
             }
             catch (SBSimpleFTPS.EElFTPSUnacceptedReplyError)

@@ -48,9 +48,9 @@ namespace RentaRel.FTPS.Actions
                 // When LogAfterChange is set, the new directory is read back from the server and
                 // logged, which costs one more request.
                 if (LogAfterChange)
-                    SendMessage(ConnectionObject.GetCurrentDirectory(), RentaRel.CustomActionApi.MessageType.Activity);
+                    SendMessage(ConnectionObject.GetCurrentDirectory(), MessageType.Activity);
 
-                SendMessage("Changed up directory successfully", RentaRel.CustomActionApi.MessageType.Complete);
+                SendMessage("Changed up directory successfully", MessageType.Complete);
                 return true;
             }
             catch (SBSimpleFTPS.EElFTPSUnacceptedReplyError)

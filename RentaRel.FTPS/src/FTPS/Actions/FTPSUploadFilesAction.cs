@@ -318,7 +318,7 @@ namespace RentaRel.FTPS.Actions
             foreach (var item in UploadList)
             {
                 var filePath = FTPSCommon.LocalRelativeToRemote(item.RelativePath, true);
-                var relativePath = FTPSCommon.LocalRelativeToRemote((StartDirectory + item.RelativePath), true);
+                var targetPath = FTPSCommon.LocalRelativeToRemote(StartDirectory + item.RelativePath, true);
 
                 try
                 {
@@ -327,7 +327,7 @@ namespace RentaRel.FTPS.Actions
                     CreateSubDirectories(ConnectionObject, filePath);
 
                     SendMessage("Uploading {0}....", item.FullPath);
-                    ConnectionObject.UploadFile(item.FullPath, relativePath);
+                    ConnectionObject.UploadFile(item.FullPath, targetPath);
                     _totalBytesUploaded += item.Size;
                     _filesUploaded++;
                 }
