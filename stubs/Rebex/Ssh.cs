@@ -217,16 +217,18 @@ namespace Rebex.Net
     }
 
     /// <summary>
-    /// An exec channel: standard output is read through Poll and Receive, standard error comes as events.
+    /// An exec channel: standard output is read through Poll and Receive, standard error comes as events that Poll
+    /// and Receive raise on the caller's thread; the output ends only after standard error has ended and been raised.
     /// </summary>
     public class SshChannel
     {
         private readonly SshClient _client;
         private readonly LinkedList<byte[]> _received = new LinkedList<byte[]>();
+        private readonly Queue<byte[]> _errors = new Queue<byte[]>();
         private SshCommand _command;
         private IAsyncResult _execution;
         private Task _readers;
-        private bool _ended;
+        private int _reading;
 
         internal SshChannel(SshClient client) { _client = client; }
 
@@ -238,46 +240,56 @@ namespace Rebex.Net
         {
             _command = _client.CreateCommand(command);
             _execution = _command.BeginExecute();
-            var output = Task.Run(() =>
-            {
-                Pump(_command.OutputStream, data => { lock (_received) { _received.AddLast(data); Monitor.PulseAll(_received); } });
-                lock (_received) { _ended = true; Monitor.PulseAll(_received); }
-            });
-            var errors = Task.Run(() => Pump(_command.ExtendedOutputStream, data => ExtendedDataReceived?.Invoke(this, new SshExtendedDataReceivedEventArgs(data))));
-            _readers = Task.WhenAll(output, errors);
+            _reading = 2;
+            _readers = Task.WhenAll(
+                Task.Run(() => Pump(_command.OutputStream, data => _received.AddLast(data))),
+                Task.Run(() => Pump(_command.ExtendedOutputStream, data => _errors.Enqueue(data))));
         }
 
-        private static void Pump(Stream stream, Action<byte[]> deliver)
+        private void Pump(Stream stream, Action<byte[]> hold)
         {
             var buffer = new byte[4096];
             int length;
             while ((length = stream.Read(buffer, 0, buffer.Length)) > 0)
-                deliver(buffer.AsSpan(0, length).ToArray());
+                lock (_received) { hold(buffer.AsSpan(0, length).ToArray()); Monitor.PulseAll(_received); }
+            lock (_received) { _reading--; Monitor.PulseAll(_received); }
+        }
+
+        /// <summary>
+        /// Raises held standard error until output can be read or both streams have ended (true), or the deadline
+        /// passes (false); no deadline waits without end.
+        /// </summary>
+        private bool Wait(DateTime? deadline)
+        {
+            while (true)
+            {
+                byte[] error;
+                lock (_received)
+                {
+                    if (_errors.Count == 0)
+                    {
+                        if (_received.Count > 0 || _reading == 0)
+                            return true;
+                        var left = deadline - DateTime.UtcNow;
+                        if (left <= TimeSpan.Zero || !Monitor.Wait(_received, left ?? Timeout.InfiniteTimeSpan))
+                            return false;
+                        continue;
+                    }
+                    error = _errors.Dequeue();
+                }
+                ExtendedDataReceived?.Invoke(this, new SshExtendedDataReceivedEventArgs(error));
+            }
         }
 
         /// <summary>True when output can be read (or the output has ended) within the time given in microseconds.</summary>
-        public bool Poll(int microSeconds, SocketSelectMode mode)
-        {
-            var deadline = DateTime.UtcNow.AddTicks(microSeconds * 10L);
-            lock (_received)
-            {
-                while (_received.Count == 0 && !_ended)
-                {
-                    var left = deadline - DateTime.UtcNow;
-                    if (left <= TimeSpan.Zero || !Monitor.Wait(_received, left))
-                        return false;
-                }
-                return true;
-            }
-        }
+        public bool Poll(int microSeconds, SocketSelectMode mode) => Wait(DateTime.UtcNow.AddTicks(microSeconds * 10L));
 
         /// <summary>Reads received output; 0 once the output has ended.</summary>
         public int Receive(byte[] buffer, int offset, int count)
         {
+            Wait(null);
             lock (_received)
             {
-                while (_received.Count == 0 && !_ended)
-                    Monitor.Wait(_received);
                 if (_received.Count == 0)
                     return 0;
                 var data = _received.First.Value;
